@@ -8,6 +8,7 @@ using System.Linq;
 using System.Windows.Media.Animation;
 using System.IO;
 using System.Reflection;
+using Microsoft.Win32;
 
 namespace MES.PrinterFixer
 {
@@ -39,8 +40,8 @@ namespace MES.PrinterFixer
             // The list is emptied first so that repeated refreshes do not add the same printers
             // twice.
             Printers.Clear();
-            var localPrintServer = new LocalPrintServer();
-            PrintQueueCollection printQueues = localPrintServer.GetPrintQueues();
+            using var localPrintServer = new LocalPrintServer();
+            using PrintQueueCollection printQueues = localPrintServer.GetPrintQueues();
             foreach (var queue in printQueues)
             {
                 // The queue is refreshed so that its status and job count are current, not cached.
@@ -51,6 +52,7 @@ namespace MES.PrinterFixer
                     Status = queue.QueueStatus.ToString(),
                     QueueLength = queue.NumberOfJobs
                 });
+                queue.Dispose();
             }
         }
 
@@ -69,7 +71,7 @@ namespace MES.PrinterFixer
             {
                 // The service is stopped first because the spooler keeps its spool files open
                 // while it runs.
-                ServiceController service = new ServiceController("Spooler");
+                using ServiceController service = new ServiceController("Spooler");
 
                 // Spooler stoppen, falls er läuft
                 if (service.Status != ServiceControllerStatus.Stopped)
@@ -81,21 +83,26 @@ namespace MES.PrinterFixer
                 }
 
                 // Alle Dateien löschen im Spool-Ordner
-                string spoolFolder = @"C:\Windows\System32\spool\PRINTERS";
+                // The spool folder can be redirected in the registry; without that value it is the
+                // default folder under the system directory, on whatever drive Windows is installed.
+                string spoolFolder = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Print\Printers", "DefaultSpoolDirectory", null) as string
+                    ?? Path.Combine(Environment.SystemDirectory, "spool", "PRINTERS");
+                int failedFiles = 0;
                 if (Directory.Exists(spoolFolder))
                 {
                     // Only files directly in the folder are removed. Subfolders are left as they
                     // are.
                     foreach (var file in Directory.GetFiles(spoolFolder))
                     {
-                        // A file that cannot be deleted is skipped silently, so the remaining
-                        // files are still removed and the service is still restarted.
+                        // A file that cannot be deleted is skipped and counted, so the remaining
+                        // files are still removed, the service is still restarted and the user is told.
                         try
                         {
                             File.Delete(file);
                         }
                         catch (Exception)
                         {
+                            failedFiles++;
                         }
                     }
                 }
@@ -104,7 +111,9 @@ namespace MES.PrinterFixer
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
 
-                MessageBox.Show("Alle Druckaufträge wurden gelöscht.");
+                MessageBox.Show(failedFiles == 0
+                    ? "Alle Druckaufträge wurden gelöscht."
+                    : $"{failedFiles} Spool-Datei(en) konnten nicht gelöscht werden.");
                 // Queues are reloaded only after the service is running again, so the job counts
                 // reflect the cleared spool.
                 LoadPrinters();
@@ -137,8 +146,9 @@ namespace MES.PrinterFixer
                     return;
                 }
 
-                var localPrintServer = new LocalPrintServer();
-                var queue = localPrintServer.GetPrintQueues().FirstOrDefault(q => q.Name == selected.Name);
+                using var localPrintServer = new LocalPrintServer();
+                using var printQueues = localPrintServer.GetPrintQueues();
+                using var queue = printQueues.FirstOrDefault(q => q.Name == selected.Name);
                 if (queue == null)
                 {
                     MessageBox.Show("Drucker nicht gefunden oder nicht erreichbar.");
@@ -159,7 +169,7 @@ namespace MES.PrinterFixer
         {
             try
             {
-                var service = new ServiceController("Spooler");
+                using var service = new ServiceController("Spooler");
                 // Stop is only called when the service is not already stopped. Each wait throws
                 // after 10 s, which skips the success message.
                 if (service.Status != ServiceControllerStatus.Stopped)
